@@ -1,0 +1,96 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text;
+using Microsoft.Data.Sqlite;
+
+namespace Dravilor.Workspace.DBCore
+{
+    public class DatabaseEntitySetCached<T> : DatabaseEntitySetBase where T : EntityBase
+    {
+        Dictionary<string, T>? _cache;
+        void checkCache()
+        {
+            if (_cache == null)
+            {
+                _cache = new Dictionary<string, T>();
+                var items = _database.QueryObjects<T>();
+                foreach (var item in items)
+                    _cache.Add(item.ID, item);
+            }
+        }
+        object _lockObj = new object();
+        public void Insert(T item)
+        {
+            lock (_lockObj)
+            {
+                checkCache();
+                _cache.Add(item.ID, item);
+                _database.Insert(item);
+            }
+        }
+        public T? Find(string id)
+        {
+            lock (_lockObj)
+            {
+                checkCache();
+                if (_cache.ContainsKey(id))
+                {
+                    return _cache[id];
+                }
+                else return default;
+            }
+        }
+        public List<T> All()
+        {
+            lock (_lockObj)
+            {
+                checkCache();
+                return _cache.Values.ToList();
+            }
+        }
+        public List<T> Where(string where)
+        {
+            return _database.QueryObjects<T>(where);
+        }
+        public void InsertOrUpdate(T item)
+        {
+            lock (_lockObj)
+            {
+                checkCache();
+                if (_cache.ContainsKey(item.ID))
+                {
+                    _cache[item.ID] = item;
+                }
+                else
+                {
+                    _cache.Add(item.ID, item);
+                }
+                _database.InsertOrUpdate(item);
+            }
+        }
+        public bool Update(T item)
+        {
+            lock(_lockObj)
+            {
+                checkCache();
+                _cache[item.ID] = item;
+                return _database.Update(item);
+            }
+        }
+        public bool Delete(string id)
+        {
+            lock (_lockObj)
+            {
+                checkCache();
+                if (_cache.ContainsKey(id))
+                {
+                    _cache.Remove(id);
+                }
+                var type = typeof(T);
+                StringBuilder qscript = new StringBuilder();
+                qscript.Append($"DELETE FROM [{type.Name}] WHERE [ID]=@id");
+                return _database.ExecuteSQL(qscript.ToString(), new SqliteParameter("@id", id)) > 0;
+            }
+        }
+    }
+}
