@@ -93,7 +93,7 @@ public class AppWorkspace : EntityBase
         return result;
     }
 
-    public List<DirectoryFile> SearchDirectoryFiles(string relPath, string[] extensions)
+    public List<DirectoryFile> SearchDirectoryFiles(string relPath, params string[] extensions)
     {
         var result = new List<DirectoryFile>();
 

@@ -264,7 +264,7 @@ public class ApiController : Controller
             }
             else
             {
-                File.Delete(fullFilePath);
+                System.IO.File.Delete(fullFilePath);
             }
         }
         catch
@@ -298,7 +298,7 @@ public class ApiController : Controller
         }
         else
         {
-            File.WriteAllBytes(fullFilePath, new byte[0]);
+            System.IO.File.WriteAllBytes(fullFilePath, new byte[0]);
             return StatusCode(200);
         }
     }
@@ -329,7 +329,7 @@ public class ApiController : Controller
             }
             else
             {
-                File.Move(fullFilePathSrc, fullFilePathDst, true);
+                System.IO.File.Move(fullFilePathSrc, fullFilePathDst, true);
             }
         }
         catch
@@ -366,7 +366,7 @@ public class ApiController : Controller
             }
             else
             {
-                File.Copy(fullFilePathSrc, fullFilePathDst, true);
+                System.IO.File.Copy(fullFilePathSrc, fullFilePathDst, true);
             }
         }
         catch
