@@ -33,7 +33,7 @@ public class ApiController : Controller
         var buff = new byte[size];
         var offset = 0;
         while (offset < size)
-            offset += Request.Body.Read(buff, offset, size - offset);
+            offset += Request.Body.ReadAsync(buff, offset, size - offset).GetAwaiter().GetResult();
         return JsonSerializableObject.FromJsonString<T>(Encoding.UTF8.GetString(buff));
     }
 
@@ -96,7 +96,8 @@ public class ApiController : Controller
         tkn.SetContent(new()
         {
             UserID = user.ID,
-            UserGroups = user.Groups
+            UserGroups = user.Groups,
+            ExpirationDate = DateTime.Now.AddDays(99)
         });
         tkn.Sign();
         var apiTkn = new ApiLoginToken() { Token = tkn.ToTokenString() };
@@ -145,7 +146,7 @@ public class ApiController : Controller
 
 
     // Check auth -> Send an empty request with the token to test if access is allowed.
-    [HttpPost]
+    [HttpGet]
     public IActionResult CheckAuth()
     {
         var tkn = getAuthorizedUser();
@@ -157,7 +158,7 @@ public class ApiController : Controller
     // Content functions
 
     // Find all workspaces accessible by the user
-    [HttpPost]
+    [HttpGet]
     public IActionResult Workspaces()
     {
         var tkn = getAuthorizedUser();
