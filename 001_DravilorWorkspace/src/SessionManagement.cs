@@ -85,6 +85,7 @@ namespace Dravilor.Workspace
 			var loginTokenData = new LoginTokenContent();
 			loginTokenData.UserID = user.ID;
 			loginTokenData.UserGroups = user.Groups;
+			loginTokenData.ExpirationDate = DateTime.Now.AddDays(99);
 			loginToken.SetContent(loginTokenData);
 			loginToken.Sign();
 			var tokenStr = loginToken.ToTokenString();
