@@ -6,13 +6,13 @@ using System.Text.RegularExpressions;
 namespace Dravilor.Workspace.Tests;
 
 /// <summary>
-/// Debian's aiosmtpd on a loopback port, its Mailbox handler writing each mail to a folder; the
+/// Debian's aiosmtpd on a loopback port, its Mailbox handler writing each mail to a new Maildir; the
 /// app's SMTP settings point at it with SSL off and two-factor sign-in on.
 /// </summary>
 public sealed class MailServer : IDisposable
 {
     private readonly Process _process;
-    private readonly string _folder = Directory.CreateTempSubdirectory("dravilor-mail-").FullName;
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), "dravilor-mail-" + Guid.NewGuid().ToString("N"));
 
     public MailServer()
     {
@@ -38,7 +38,8 @@ public sealed class MailServer : IDisposable
     {
         for (var i = 0; i < 100; i++)
         {
-            var mail = Directory.EnumerateFiles(Path.Combine(_folder, "new")).Select(File.ReadAllText)
+            var mail = Directory.EnumerateFiles(Path.Combine(_folder, "new")).OrderBy(File.GetLastWriteTimeUtc)
+                .Select(path => File.ReadAllText(path).Replace("=\r\n", "").Replace("=\n", ""))
                 .LastOrDefault(text => text.Contains(recipient, StringComparison.OrdinalIgnoreCase));
             var match = mail == null ? null : Regex.Match(mail, @"login code is: (\d{6})");
             if (match is { Success: true })
