@@ -28,8 +28,12 @@ public sealed class LetterFontResolver : IFontResolver
 
     public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
     {
+        var files = Files[NormalizeFamily(familyName)];
         var style = (isBold ? 1 : 0) + (isItalic ? 2 : 0);
-        return new FontResolverInfo(Files[NormalizeFamily(familyName)][style]);
+        // fonts-dejavu-core has no italic faces (fonts-dejavu-extra has): the upright face stands in.
+        if (isItalic && !FontDirectories.Any(directory => File.Exists(Path.Combine(directory, files[style]))))
+            style -= 2;
+        return new FontResolverInfo(files[style]);
     }
 
     public byte[] GetFont(string faceName)

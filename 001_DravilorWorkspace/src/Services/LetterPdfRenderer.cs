@@ -161,10 +161,10 @@ public static class LetterPdfRenderer
             "right" => PageWidth - HorizontalMargin - width,
             _ => HorizontalMargin
         };
+        var baseline = y + words.Max(word => word.Run.FontSize);
         foreach (var word in words)
         {
             var brush = new XSolidBrush(ParseColor(word.Run.Color));
-            var baseline = y + word.Run.FontSize;
             graphics.DrawString(word.Text, word.Font, brush, x, baseline, XStringFormats.BaseLineLeft);
             // Whitespace tokens are not underlined, so the gaps between underlined words stay
             // blank.
