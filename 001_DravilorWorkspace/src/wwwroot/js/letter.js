@@ -180,13 +180,14 @@
 
     function restoreSelection() {
         const selection = getSelection();
-        if (!savedRange) return null;
-        const region = regionOf(savedRange.startContainer);
+        const range = selection.rangeCount && regionOf(selection.anchorNode) ? selection.getRangeAt(0).cloneRange() : savedRange;
+        if (!range) return null;
+        const region = regionOf(range.startContainer);
         region.focus();
         selection.removeAllRanges();
-        selection.addRange(savedRange);
+        selection.addRange(range);
         if (selection.isCollapsed) {
-            let block = regionOf(selection.anchorNode) === region && selection.anchorNode;
+            let block = selection.anchorNode;
             while (block && block.parentNode !== region) block = block.parentNode;
             const range = document.createRange();
             range.selectNodeContents(block || region);
