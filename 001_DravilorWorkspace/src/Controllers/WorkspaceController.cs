@@ -87,7 +87,7 @@ public class WorkspaceController : Controller
                 }
             }
             if (!string.IsNullOrEmpty(lastModified) && long.TryParse(lastModified, out var milliseconds))
-                System.IO.File.SetLastWriteTime(path, DateTimeOffset.FromUnixTimeMilliseconds(milliseconds).DateTime);
+                System.IO.File.SetLastWriteTime(path, DateTimeOffset.FromUnixTimeMilliseconds(milliseconds).UtcDateTime);
             AppLog.AddLog(id, SessionManagement.GetUserID(HttpContext), "upload", name);
             return Ok();
         }
