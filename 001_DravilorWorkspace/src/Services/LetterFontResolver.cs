@@ -5,7 +5,7 @@ namespace Dravilor.Workspace.Services;
 /// <summary>
 /// Resolves the five letter fonts to TrueType files Debian installs: Liberation Sans, Serif and Mono
 /// (fonts-liberation) for Arial, Times New Roman and Courier New; DejaVu Serif and Sans
-/// (fonts-dejavu-core) as the nearest faces for Georgia and Verdana.
+/// (fonts-dejavu-core and, for the italics, fonts-dejavu-extra) as the nearest faces for Georgia and Verdana.
 /// </summary>
 public sealed class LetterFontResolver : IFontResolver
 {
@@ -28,12 +28,8 @@ public sealed class LetterFontResolver : IFontResolver
 
     public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic)
     {
-        var files = Files[NormalizeFamily(familyName)];
         var style = (isBold ? 1 : 0) + (isItalic ? 2 : 0);
-        // fonts-dejavu-core has no italic faces (fonts-dejavu-extra has): the upright face stands in.
-        if (isItalic && !FontDirectories.Any(directory => File.Exists(Path.Combine(directory, files[style]))))
-            style -= 2;
-        return new FontResolverInfo(files[style]);
+        return new FontResolverInfo(Files[NormalizeFamily(familyName)][style]);
     }
 
     public byte[] GetFont(string faceName)
@@ -44,6 +40,6 @@ public sealed class LetterFontResolver : IFontResolver
             if (File.Exists(path))
                 return File.ReadAllBytes(path);
         }
-        throw new FileNotFoundException("Font file not installed (Debian packages fonts-liberation and fonts-dejavu-core).", faceName);
+        throw new FileNotFoundException("Font file not installed (Debian packages fonts-liberation, fonts-dejavu-core, fonts-dejavu-extra).", faceName);
     }
 }

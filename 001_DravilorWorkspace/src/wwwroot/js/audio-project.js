@@ -1,40 +1,14 @@
 $(function () {
     const editor = $('#projectEditor');
     const project = JSON.parse($('#projectData').text());
-    const token = editor.attr('data-token');
+    const { status, post, run } = projectLease(editor);
     const buffers = {};
     let context = null;
-
-    function status(text) {
-        $('#projectStatus').text(text);
-    }
 
     function sourceUrl(fileName) {
         const url = new URL(editor.attr('data-source-url'), location.href);
         url.searchParams.set('source', fileName);
         return url;
-    }
-
-    async function post(url, body, headers) {
-        const response = await fetch(url, { method: 'POST', headers: { 'X-Project-Lock': token, ...headers }, body: body });
-        if (response.status === 409) {
-            const text = await response.text();
-            alert(text);
-            throw new Error(text);
-        }
-        if (!response.ok)
-            throw new Error(await response.text() || response.statusText);
-        return response;
-    }
-
-    function run(action) {
-        return async function (e) {
-            try {
-                await action(e);
-            } catch (error) {
-                status(error.message);
-            }
-        };
     }
 
     async function load(fileName) {
@@ -198,12 +172,6 @@ $(function () {
 
     fetch(editor.attr('data-midi-list-url')).then(r => r.json()).then(projects => projects.forEach(midi =>
         $('<option></option>').val(midi.path).text(midi.path + (midi.rendered ? '' : ' (not saved)')).prop('disabled', !midi.rendered).appendTo('#midiProjects')));
-
-    window.addEventListener('pagehide', () => {
-        const form = new FormData();
-        form.append('token', token);
-        navigator.sendBeacon(editor.attr('data-release-url'), form);
-    });
 
     render();
 });

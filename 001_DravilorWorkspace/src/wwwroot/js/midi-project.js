@@ -1,35 +1,9 @@
 $(function () {
     const editor = $('#projectEditor');
     const project = JSON.parse($('#projectData').text());
-    const token = editor.attr('data-token');
+    const { status, post, run } = projectLease(editor);
     const buffers = {};
     let context = null;
-
-    function status(text) {
-        $('#projectStatus').text(text);
-    }
-
-    async function post(url, body) {
-        const response = await fetch(url, { method: 'POST', headers: { 'X-Project-Lock': token }, body: body });
-        if (response.status === 409) {
-            const text = await response.text();
-            alert(text);
-            throw new Error(text);
-        }
-        if (!response.ok)
-            throw new Error(await response.text() || response.statusText);
-        return response;
-    }
-
-    function run(action) {
-        return async function (e) {
-            try {
-                await action(e);
-            } catch (error) {
-                status(error.message);
-            }
-        };
-    }
 
     async function loadAll() {
         for (const row of project.rows)
@@ -179,12 +153,6 @@ $(function () {
         schedule(context, context.currentTime + 0.1);
         status('Playing');
     }));
-
-    window.addEventListener('pagehide', () => {
-        const form = new FormData();
-        form.append('token', token);
-        navigator.sendBeacon(editor.attr('data-release-url'), form);
-    });
 
     render();
 });
