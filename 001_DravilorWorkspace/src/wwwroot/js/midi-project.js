@@ -1,7 +1,7 @@
 $(function () {
     const editor = $('#projectEditor');
     const project = JSON.parse($('#projectData').text());
-    const { status, post, run } = projectLease(editor);
+    const { status, post, run, uploadAudio } = projectLease(editor);
     const buffers = {};
     let context = null;
 
@@ -121,14 +121,7 @@ $(function () {
     $('#projectBeats, #projectBars').on('change', resize);
 
     $('#sampleFile').on('change', run(async e => {
-        const file = e.target.files[0];
-        e.target.value = '';
-        status('Uploading ' + file.name + '...');
-        const audio = await new OfflineAudioContext(2, 1, 44100).decodeAudioData(await file.arrayBuffer());
-        const form = new FormData();
-        form.append('file', file);
-        form.append('duration', audio.duration);
-        const row = await (await post(editor.attr('data-upload-url'), form)).json();
+        const { item: row, audio } = await uploadAudio(e.target);
         buffers[row.fileName] = audio;
         project.rows.push(row);
         render();

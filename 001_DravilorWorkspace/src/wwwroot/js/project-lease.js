@@ -1,5 +1,5 @@
-// The editing lease of the audio and MIDI project editors: every change request carries it, a 409
-// says it was lost, and leaving the page releases it.
+// What the audio and MIDI project editors share: the editing lease (every change request carries it,
+// a 409 says it was lost, leaving the page releases it) and uploading a sound with its duration.
 function projectLease(editor) {
     const token = editor.attr('data-token');
 
@@ -29,11 +29,23 @@ function projectLease(editor) {
         };
     }
 
+    async function uploadAudio(input) {
+        const file = input.files[0];
+        input.value = '';
+        status('Uploading ' + file.name + '...');
+        const audio = await new OfflineAudioContext(2, 1, 44100).decodeAudioData(await file.arrayBuffer());
+        const form = new FormData();
+        form.append('file', file);
+        form.append('duration', audio.duration);
+        const item = await (await post(editor.attr('data-upload-url'), form)).json();
+        return { item, audio };
+    }
+
     window.addEventListener('pagehide', () => {
         const form = new FormData();
         form.append('token', token);
         navigator.sendBeacon(editor.attr('data-release-url'), form);
     });
 
-    return { status, post, run };
+    return { status, post, run, uploadAudio };
 }
