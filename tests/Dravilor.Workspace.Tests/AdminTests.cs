@@ -26,13 +26,14 @@ public class AdminTests(AppFixture app)
         await admin.PostAsync("/Admin/SaveWorkspace", Form(("id", "admintestsspace"), ("name", "Renamed"), ("groups", "users"), ("groups", "admintests_g")));
         Assert.Equal(("Renamed", "users,admintests_g"), (workspace.Name, MasterDatabase.Instance.Workspaces.Find("admintestsspace")!.Groups));
 
-        await admin.PostAsync("/Admin/CreateUser", Form(("id", "admintests_u"), ("name", "AT User"), ("email", "at@example.com"), ("password", "pw"), ("groups", "admintests_g")));
+        await admin.PostAsync("/Admin/CreateUser", Form(("id", "AdminTests_U"), ("name", "AT User"), ("email", "at@example.com"), ("password", "pw"), ("groups", "admintests_g")));
         Assert.Contains("/Admin/EditUser/admintests_u", await admin.GetStringAsync("/Admin/Users"));
         Assert.Contains("value=\"at@example.com\"", await admin.GetStringAsync("/Admin/EditUser/admintests_u"));
         await admin.PostAsync("/Admin/SaveUser", Form(("id", "admintests_u"), ("name", "AT Renamed"), ("email", ""), ("password", ""), ("groups", "users")));
         var user = MasterDatabase.Instance.Users.Find("admintests_u")!;
         Assert.Equal(("AT Renamed", "", "users"), (user.Name, user.EMail, user.Groups));
         await app.SignIn("admintests_u", "pw");
+        await app.SignIn("AdminTests_U", "pw");
         await admin.PostAsync("/Admin/SaveUser", Form(("id", "admintests_u"), ("name", "AT Renamed"), ("password", "pw2")));
         await app.SignIn("admintests_u", "pw2");
 

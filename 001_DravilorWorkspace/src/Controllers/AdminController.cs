@@ -136,7 +136,7 @@ public class AdminController : Controller
     public IActionResult CreateUser(string id, string name, string email, string password, string[] groups)
     {
         var user = new AppUser();
-        user.ID = id;
+        user.ID = id.ToLower();
         user.Name = name ?? string.Empty;
         user.EMail = email ?? string.Empty;
         user.PwdHash = SessionManagement.ToSha512(password);
