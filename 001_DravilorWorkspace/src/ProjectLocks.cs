@@ -12,13 +12,13 @@ namespace Dravilor.Workspace
 
         private static string Key(string path) => Path.GetFullPath(path);
 
-        /// <summary>A new lease when the file is free or expectedToken names the current lease (take-over); else null and the holder.</summary>
+        /// <summary>A new lease when the file is free, userId holds it already, or expectedToken names the current lease (take-over); else null and the holder.</summary>
         public Lease? Acquire(string path, string userId, string userName, string? expectedToken, out Lease? holder)
         {
             lock (_leases)
             {
                 var key = Key(path);
-                if (_leases.TryGetValue(key, out holder) && holder.Token != expectedToken)
+                if (_leases.TryGetValue(key, out holder) && holder.Token != expectedToken && holder.UserId != userId)
                     return null;
                 holder = null;
                 var lease = new Lease(userId, userName, IDGenerator.GenerateStrongGUID());

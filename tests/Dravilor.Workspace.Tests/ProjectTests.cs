@@ -65,7 +65,7 @@ public class ProjectTests(AppFixture app)
     {
         var file = new ByteArrayContent(data);
         file.Headers.ContentType = new("audio/wav");
-        return Send(client, url, new MultipartFormDataContent { { file, "file", fileName }, { new StringContent("1"), "duration" } }, token);
+        return Send(client, url + "&duration=1", new MultipartFormDataContent { { file, "file", fileName } }, token);
     }
 
     private static Task<HttpResponseMessage> SaveMidi(HttpClient client, AppWorkspace workspace, string token, MidiProject project, byte[] wav) =>
@@ -115,6 +115,10 @@ public class ProjectTests(AppFixture app)
         var editor = await Open(first, workspace, "song.exap");
         Assert.Contains("/js/audio-project.js", editor);
         var firstToken = Token(editor);
+        var reloaded = Token(await Open(first, workspace, "song.exap"));
+        Assert.NotEqual(firstToken, reloaded);
+        Assert.Equal(HttpStatusCode.Conflict, (await SaveAudio(first, workspace, "song.exap", firstToken, AudioProject.CreateDefault("song"))).StatusCode);
+        firstToken = reloaded;
         Assert.NotEmpty(firstToken);
 
         var locked = await Open(second, workspace, "song.exap");
