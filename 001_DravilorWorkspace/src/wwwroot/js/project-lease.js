@@ -36,8 +36,10 @@ function projectLease(editor) {
         const audio = await new OfflineAudioContext(2, 1, 44100).decodeAudioData(await file.arrayBuffer());
         const form = new FormData();
         form.append('file', file);
-        form.append('duration', audio.duration);
-        const item = await (await post(editor.attr('data-upload-url'), form)).json();
+        // In the query string, the duration binds culture-invariantly (form fields bind in the server's culture).
+        const url = new URL(editor.attr('data-upload-url'), location.href);
+        url.searchParams.set('duration', audio.duration);
+        const item = await (await post(url, form)).json();
         return { item, audio };
     }
 
