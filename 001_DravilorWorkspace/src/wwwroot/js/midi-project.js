@@ -137,7 +137,10 @@ $(function () {
         status('Saved');
     }));
 
-    $('#projectStop').on('click', stop);
+    $('#projectStop').on('click', () => {
+        stop();
+        status('Stopped');
+    });
 
     $('#projectPlay').on('click', run(async () => {
         stop();
