@@ -169,7 +169,11 @@
         else showError(await response.text() || response.statusText);
     });
 
-    joinButton.addEventListener('click', () => joinVoice().catch(showError));
+    // Disabled while joining, so a double click can't open a second microphone stream.
+    joinButton.addEventListener('click', () => {
+        joinButton.disabled = true;
+        joinVoice().catch(showError).finally(() => joinButton.disabled = false);
+    });
     leaveButton.addEventListener('click', () => leaveVoice().catch(showError));
 
     hub.start()
