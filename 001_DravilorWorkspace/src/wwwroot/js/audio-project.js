@@ -1,9 +1,8 @@
 $(function () {
     const editor = $('#projectEditor');
     const project = JSON.parse($('#projectData').text());
-    const { status, post, run, uploadAudio } = projectLease(editor);
+    const { status, post, run, uploadAudio, playback } = projectLease(editor);
     const buffers = {};
-    let context = null;
 
     function sourceUrl(fileName) {
         const url = new URL(editor.attr('data-source-url'), location.href);
@@ -85,12 +84,6 @@ $(function () {
         renderTracks();
     }
 
-    function stop() {
-        if (context)
-            context.close();
-        context = null;
-    }
-
     $('#projectBpm').on('change', e => project.bpm = Number(e.target.value));
     $('#projectBeats').on('change', e => project.beatsPerBar = parseInt(e.target.value));
 
@@ -121,13 +114,7 @@ $(function () {
         status('Saved');
     }));
 
-    $('#projectStop').on('click', () => {
-        stop();
-        status('Stopped');
-    });
-
-    $('#projectPlay').on('click', run(async () => {
-        stop();
+    playback(async () => {
         const beat = 60 / project.bpm;
         let end = beat * project.beatsPerBar;
         for (const track of project.tracks)
@@ -135,7 +122,7 @@ $(function () {
                 await load(project.sources.find(s => s.id === clip.sourceId).fileName);
                 end = Math.max(end, clip.start + clip.duration);
             }
-        context = new AudioContext();
+        const context = new AudioContext();
         const start = context.currentTime + 0.1;
         for (const track of project.tracks) {
             const volume = context.createGain();
@@ -163,8 +150,8 @@ $(function () {
                 node.start(start + clip.start, clip.sourceOffset, clip.duration);
             }
         }
-        status('Playing');
-    }));
+        return context;
+    });
 
     fetch(editor.attr('data-midi-list-url')).then(r => r.json()).then(projects => projects.forEach(midi =>
         $('<option></option>').val(midi.path).text(midi.path + (midi.rendered ? '' : ' (not saved)')).prop('disabled', !midi.rendered).appendTo('#midiProjects')));

@@ -1,9 +1,8 @@
 $(function () {
     const editor = $('#projectEditor');
     const project = JSON.parse($('#projectData').text());
-    const { status, post, run, uploadAudio } = projectLease(editor);
+    const { status, post, run, uploadAudio, playback } = projectLease(editor);
     const buffers = {};
-    let context = null;
 
     async function loadAll() {
         for (const row of project.rows)
@@ -111,12 +110,6 @@ $(function () {
         return new Blob([view], { type: 'audio/wav' });
     }
 
-    function stop() {
-        if (context)
-            context.close();
-        context = null;
-    }
-
     $('#projectBpm').on('change', e => project.bpm = Number(e.target.value));
     $('#projectBeats, #projectBars').on('change', resize);
 
@@ -137,18 +130,12 @@ $(function () {
         status('Saved');
     }));
 
-    $('#projectStop').on('click', () => {
-        stop();
-        status('Stopped');
-    });
-
-    $('#projectPlay').on('click', run(async () => {
-        stop();
+    playback(async () => {
         await loadAll();
-        context = new AudioContext();
+        const context = new AudioContext();
         schedule(context, context.currentTime + 0.1);
-        status('Playing');
-    }));
+        return context;
+    });
 
     render();
 });

@@ -1,5 +1,5 @@
 // What the audio and MIDI project editors share: the editing lease (every change request carries it,
-// a 409 says it was lost, leaving the page releases it) and uploading a sound with its duration.
+// a 409 says it was lost, leaving the page releases it), uploading a sound with its duration, and Play/Stop.
 function projectLease(editor) {
     const token = editor.attr('data-token');
 
@@ -43,11 +43,32 @@ function projectLease(editor) {
         return { item, audio };
     }
 
+    // Play closes the AudioContext playing before and keeps the one play() returns; Stop closes it.
+    let playing = null;
+
+    function stop() {
+        if (playing)
+            playing.close();
+        playing = null;
+    }
+
+    function playback(play) {
+        $('#projectStop').on('click', () => {
+            stop();
+            status('Stopped');
+        });
+        $('#projectPlay').on('click', run(async () => {
+            stop();
+            playing = await play();
+            status('Playing');
+        }));
+    }
+
     window.addEventListener('pagehide', () => {
         const form = new FormData();
         form.append('token', token);
         navigator.sendBeacon(editor.attr('data-release-url'), form);
     });
 
-    return { status, post, run, uploadAudio };
+    return { status, post, run, uploadAudio, playback };
 }
