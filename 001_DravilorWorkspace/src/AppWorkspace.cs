@@ -26,7 +26,21 @@ public class AppWorkspace : EntityBase
         {
             return Path.Combine(AppInit.AppDataPath, ID);
         }
-        return Path.Combine(AppInit.AppDataPath, ID, relPath);
+        return GetFullPath(string.Empty, relPath);
+    }
+
+    /// <summary>
+    /// The full path of name in the folder relPath, kept inside the workspace folder.
+    /// </summary>
+    public string GetFullPath(string relPath, string name)
+    {
+        var root = Path.GetFullPath(GetFullPath(string.Empty));
+        var path = Path.GetFullPath(Path.Combine(GetFullPath(relPath), name));
+        if (path != root && !path.StartsWith(Path.TrimEndingDirectorySeparator(root) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+        {
+            throw new UnauthorizedAccessException("The path leads out of the workspace.");
+        }
+        return path;
     }
 
     public void CreateDirectory(string relPath)

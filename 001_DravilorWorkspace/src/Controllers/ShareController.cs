@@ -11,7 +11,7 @@ public class ShareController : Controller
         var workspace = MasterDatabase.Instance.Workspaces.Find(sf.WorkspaceID);
         if (workspace == null) return NotFound();
         // Same path rule as Download, so the size shown matches the file that gets served.
-        var file = Path.Combine(workspace.GetFullPath(sf.Directory), sf.FileName);
+        var file = workspace.GetFullPath(sf.Directory, sf.FileName);
         var fileInfo = new FileInfo(file);
         ViewData["size"] = fileInfo.Length.ToHumanReadableFileSize();
         return View(sf);
@@ -22,7 +22,7 @@ public class ShareController : Controller
         if (sf == null) return NotFound();
         var workspace = MasterDatabase.Instance.Workspaces.Find(sf.WorkspaceID);
         if (workspace == null) return NotFound();
-        var file = Path.Combine(workspace.GetFullPath(sf.Directory), sf.FileName);
+        var file = workspace.GetFullPath(sf.Directory, sf.FileName);
         // File() takes the stream and disposes it once the response is sent; FileShare.Read still
         // lets other readers open the file meanwhile.
         var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, useAsync: true);

@@ -61,7 +61,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = string.IsNullOrEmpty(dir) ? workspace.GetFullPath(name) : Path.Combine(workspace.GetFullPath(dir), name);
+        string path = string.IsNullOrEmpty(dir) ? workspace.GetFullPath(name) : workspace.GetFullPath(dir, name);
         string extension = Path.GetExtension(name).ToLowerInvariant();
         try
         {
@@ -109,7 +109,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         string ext = Path.GetExtension(name).ToLowerInvariant();
         if(System.IO.File.Exists(path) && (ext == ".exap" || ext == ".exmip"))
         {
@@ -139,7 +139,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         path = Path.ChangeExtension(path, "xwsthumb");
         if(!System.IO.File.Exists(path))
             path = Path.Combine(AppInit.ContentPath, "img", "file.png");
@@ -153,28 +153,28 @@ public class WorkspaceController : Controller
             return StatusCode(StatusCodes.Status404NotFound);
         if (type == "dir")
         {
-            var path = Path.Combine(workspace.GetFullPath(dir), name);
+            var path = workspace.GetFullPath(dir, name);
             System.IO.Directory.CreateDirectory(path);
         }
         else if (type == "md")
         {
-            var path = Path.Combine(workspace.GetFullPath(dir), name + ".md");
+            var path = workspace.GetFullPath(dir, name + ".md");
             System.IO.File.WriteAllText(path, "");
         }
         else if (type == "txt")
         {
-            var path = Path.Combine(workspace.GetFullPath(dir), name + ".txt");
+            var path = workspace.GetFullPath(dir, name + ".txt");
             System.IO.File.WriteAllText(path, "");
         }
         else if (type == "table")
         {
-            var path = Path.Combine(workspace.GetFullPath(dir), name + ".table");
+            var path = workspace.GetFullPath(dir, name + ".table");
             System.IO.File.WriteAllText(path, "");
         }
         else if (type == "letter")
         {
             string letterName = Path.GetFileNameWithoutExtension(name) + ".letter";
-            string path = Path.Combine(workspace.GetFullPath(dir), letterName);
+            string path = workspace.GetFullPath(dir, letterName);
             if(System.IO.File.Exists(path))
                 return Conflict("A letter with this name already exists.");
             WriteLetter(path, LetterDocument.CreateDefault());
@@ -214,7 +214,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string pathStr = Path.Combine(workspace.GetFullPath(dir), name);
+        string pathStr = workspace.GetFullPath(dir, name);
         if (Directory.Exists(pathStr))
             return RedirectToAction(nameof(Index), new { id, dir = (dir + "/" + name).Trim('/') });
         string ext = Extensions.GetExtension(pathStr);
@@ -243,7 +243,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if(workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string pathStr = Path.Combine(workspace.GetFullPath(dir), name);
+        string pathStr = workspace.GetFullPath(dir, name);
         string ext = Extensions.GetExtension(name);
         if((ext == "exap" || ext == "exmip") && projectLocks.IsLocked(pathStr))
             return Conflict("This project is currently being edited. Close it before deleting it.");
@@ -273,13 +273,13 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string srcPathStr = Path.Combine(workspace.GetFullPath(dir), name);
+        string srcPathStr = workspace.GetFullPath(dir, name);
         string ext = Extensions.GetExtension(name);
         if((ext == "exap" || ext == "exmip") && projectLocks.IsLocked(srcPathStr))
             return Conflict("This project is currently being edited. Close it before renaming it.");
         if(Directory.Exists(srcPathStr) && projectLocks.IsLockedWithin(srcPathStr))
             return Conflict("This folder contains a project currently being edited. Close it before renaming the folder.");
-        string dstPathStr = Path.Combine(workspace.GetFullPath(dir), newname);
+        string dstPathStr = workspace.GetFullPath(dir, newname);
         if (Directory.Exists(srcPathStr))
         {
             AppLog.AddLog(id, SessionManagement.GetUserID(HttpContext), "rename (dir)", name + " -> " + newname);
@@ -292,7 +292,7 @@ public class WorkspaceController : Controller
             {
                 if (Extensions.GetExtension(newname) != ext)
                     newname = newname + "." + ext;
-                dstPathStr = Path.Combine(workspace.GetFullPath(dir), newname);
+                dstPathStr = workspace.GetFullPath(dir, newname);
                 if(ext == "exap" || ext == "exmip")
                 {
                     string sourceDirectory = ext == "exap" ? GetAudioSourceDirectory(workspace, dir, name) : GetMidiMediaDirectory(workspace, dir, name);
@@ -672,7 +672,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         string ext = Extensions.GetExtension(path);
         string contentType = ext switch
         {
@@ -692,7 +692,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         ViewData["id"] = id;
         ViewData["dir"] = dir;
         ViewData["name"] = name;
@@ -710,7 +710,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         ViewData["id"] = id;
         ViewData["dir"] = dir;
         ViewData["name"] = name;
@@ -723,7 +723,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         AppLog.AddLog(id, SessionManagement.GetUserID(HttpContext), "update", name);
         System.IO.File.WriteAllText(path, content);
         return RedirectToAction(nameof(Markdown), new { id, dir, name });
@@ -791,7 +791,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         ViewData["id"] = id;
         ViewData["dir"] = dir;
         ViewData["name"] = name;
@@ -803,7 +803,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         ViewData["id"] = id;
         ViewData["dir"] = dir;
         ViewData["name"] = name;
@@ -838,7 +838,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         ViewData["id"] = id;
         ViewData["dir"] = dir;
         ViewData["name"] = name;
@@ -861,7 +861,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         ViewData["id"] = id;
         ViewData["dir"] = dir;
         ViewData["name"] = name;
@@ -881,7 +881,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         ViewData["id"] = id;
         ViewData["dir"] = dir;
         ViewData["name"] = name;
@@ -895,7 +895,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         var table = CsvTable.FromFile(path);
         var workbook = new XSSFWorkbook();
         var dateCellStyle = workbook.CreateCellStyle();
@@ -978,7 +978,7 @@ public class WorkspaceController : Controller
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
         if (workspace == null || HttpContext.Session.GetString("WorkspaceID") != id)
             return StatusCode(StatusCodes.Status404NotFound);
-        string path = Path.Combine(workspace.GetFullPath(dir), name);
+        string path = workspace.GetFullPath(dir, name);
         using (var pdf = new PdfDocument())
         {
             pdf.Info.Title = name;
@@ -1065,7 +1065,7 @@ public class WorkspaceController : Controller
     {
         if (name != Path.GetFileName(name) || Extensions.GetExtension(name) != "letter")
             throw new ArgumentException("Invalid letter name.", nameof(name));
-        return Path.Combine(workspace.GetFullPath(dir), name);
+        return workspace.GetFullPath(dir, name);
     }
     private static void WriteLetter(string path, LetterDocument letter)
     {
@@ -1321,13 +1321,13 @@ public class WorkspaceController : Controller
     {
         if(name != Path.GetFileName(name) || Extensions.GetExtension(name) != "exap")
             throw new ArgumentException("Invalid audio project name.", nameof(name));
-        return Path.Combine(workspace.GetFullPath(dir), name);
+        return workspace.GetFullPath(dir, name);
     }
     private static string GetAudioSourceDirectory(AppWorkspace workspace, string dir, string name)
     {
         if(name != Path.GetFileName(name) || Extensions.GetExtension(name) != "exap")
             throw new ArgumentException("Invalid audio project name.", nameof(name));
-        return Path.Combine(workspace.GetFullPath(dir), name + ".data");
+        return workspace.GetFullPath(dir, name + ".data");
     }
     private static void WriteAudioProject(string path, AudioProject project)
     {
@@ -1363,13 +1363,13 @@ public class WorkspaceController : Controller
     {
         if(name != Path.GetFileName(name) || Extensions.GetExtension(name) != "exmip")
             throw new ArgumentException("Invalid MIDI project name.", nameof(name));
-        return Path.Combine(workspace.GetFullPath(dir), name);
+        return workspace.GetFullPath(dir, name);
     }
     private static string GetMidiMediaDirectory(AppWorkspace workspace, string dir, string name)
     {
         if(name != Path.GetFileName(name) || Extensions.GetExtension(name) != "exmip")
             throw new ArgumentException("Invalid MIDI project name.", nameof(name));
-        return Path.Combine(workspace.GetFullPath(dir), name + ".data");
+        return workspace.GetFullPath(dir, name + ".data");
     }
     private static void WriteMidiProject(string path, MidiProject project)
     {
