@@ -30,6 +30,7 @@ namespace Dravilor.Workspace
       catch (Exception e)
       {
         Console.WriteLine(e.ToString());
+        filterContext.Result = new Microsoft.AspNetCore.Mvc.RedirectResult("~/Home/Index");
       }
     }
   }
@@ -59,6 +60,7 @@ namespace Dravilor.Workspace
       catch (Exception e)
       {
         Console.WriteLine(e.ToString());
+        filterContext.Result = new Microsoft.AspNetCore.Mvc.RedirectResult("~/Home/Index");
       }
     }
   }
