@@ -52,8 +52,14 @@ namespace Dravilor.Workspace
             m.ReplyToList.Add(new MailAddress(AppConfig.Instance.SmtpUser));
             using (var client = GetSmtpClient())
             {
-                client.Send(m);
-                m.Dispose();
+                try
+                {
+                    client.Send(m);
+                }
+                finally
+                {
+                    m.Dispose();
+                }
             }
         }
 

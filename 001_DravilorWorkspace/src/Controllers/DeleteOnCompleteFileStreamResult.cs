@@ -14,10 +14,16 @@ namespace Dravilor.Workspace.Controllers
 
         public override async Task ExecuteResultAsync(ActionContext context)
         {
-            await base.ExecuteResultAsync(context);
-            // Deletes only after the stream is sent; delete failures are ignored so a finished
-            // download never reports an error.
-            try { System.IO.File.Delete(_filePath); } catch { }
+            try
+            {
+                await base.ExecuteResultAsync(context);
+            }
+            finally
+            {
+                // Deletes once the stream is sent or the send failed; delete failures are ignored so a
+                // finished download never reports an error.
+                try { System.IO.File.Delete(_filePath); } catch { }
+            }
         }
     }
 }

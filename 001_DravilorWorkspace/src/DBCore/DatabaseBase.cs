@@ -118,11 +118,11 @@ namespace Dravilor.Workspace.DBCore
         {
             try
             {
-                var cn = new SqliteConnection(ConnectionString);
+                using var cn = new SqliteConnection(ConnectionString);
                 cn.Open();
-                var qcmd = new SqliteCommand(sql, cn);
+                using var qcmd = new SqliteCommand(sql, cn);
                 var table = new DataTable();
-                var dr = qcmd.ExecuteReader();
+                using var dr = qcmd.ExecuteReader();
                 table.Load(dr);
                 cn.Close();
                 return table;
@@ -138,9 +138,9 @@ namespace Dravilor.Workspace.DBCore
         {
             try
             {
-                var connection = new SqliteConnection(ConnectionString);
+                using var connection = new SqliteConnection(ConnectionString);
                 connection.Open();
-                var command = connection.CreateCommand();
+                using var command = connection.CreateCommand();
                 command.CommandText = sql;
                 var x = command.ExecuteNonQuery();
                 connection.Close();

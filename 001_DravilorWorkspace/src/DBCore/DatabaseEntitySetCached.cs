@@ -12,10 +12,11 @@ namespace Dravilor.Workspace.DBCore
         {
             if (_cache == null)
             {
-                _cache = new Dictionary<string, T>();
+                var cache = new Dictionary<string, T>();
                 var items = _database.QueryObjects<T>();
                 foreach (var item in items)
-                    _cache.Add(item.ID, item);
+                    cache.Add(item.ID, item);
+                _cache = cache;
             }
         }
         object _lockObj = new object();
@@ -73,8 +74,10 @@ namespace Dravilor.Workspace.DBCore
             lock(_lockObj)
             {
                 checkCache();
-                _cache[item.ID] = item;
-                return _database.Update(item);
+                var updated = _database.Update(item);
+                if (updated)
+                    _cache[item.ID] = item;
+                return updated;
             }
         }
         public bool Delete(string id)
