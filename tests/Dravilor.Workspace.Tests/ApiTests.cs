@@ -130,10 +130,14 @@ public class ApiTests
         var code = mail.WaitForCode("api_2fa@example.test");
 
         Assert.False(await client.Login2FA(nonce!, "000000"));
-        Assert.False(await client.Login2FA("no-such-nonce", code));
+        Assert.False(await client.Login2FA(nonce!, code));
         Assert.False(await client.CheckAuth());
 
+        nonce = await client.Login("api_2fa", "pw-2fa");
+        code = mail.WaitForCode("api_2fa@example.test", code);
+        Assert.False(await client.Login2FA("no-such-nonce", code));
         Assert.True(await client.Login2FA(nonce!, code));
         Assert.True(await client.CheckAuth());
+        Assert.False(await client.Login2FA(nonce!, code));
     }
 }

@@ -34,7 +34,7 @@ public sealed class MailServer : IDisposable
     }
 
     /// <summary>The six-digit code of the newest mail to the recipient.</summary>
-    public string WaitForCode(string recipient)
+    public string WaitForCode(string recipient, string? not = null)
     {
         for (var i = 0; i < 100; i++)
         {
@@ -42,7 +42,7 @@ public sealed class MailServer : IDisposable
                 .Select(path => File.ReadAllText(path).Replace("=\r\n", "").Replace("=\n", ""))
                 .LastOrDefault(text => text.Contains(recipient, StringComparison.OrdinalIgnoreCase));
             var match = mail == null ? null : Regex.Match(mail, @"login code is: (\d{6})");
-            if (match is { Success: true })
+            if (match is { Success: true } && match.Groups[1].Value != not)
                 return match.Groups[1].Value;
             Thread.Sleep(100);
         }

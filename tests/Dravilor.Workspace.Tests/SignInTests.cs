@@ -51,8 +51,17 @@ public class SignInTests(AppFixture app)
         var wrongCode = code == "111111" ? "222222" : "111111";
         var wrong = await client.PostAsync("/Home/CompleteLogin", Form(("id", "signin_2fa"), ("secret", secret), ("code", wrongCode)));
         Assert.Equal("/Home/Login", wrong.Headers.Location!.ToString());
+        var usedCode = await client.PostAsync("/Home/CompleteLogin", Form(("id", "signin_2fa"), ("secret", secret), ("code", code)));
+        Assert.Equal("/Home/Login", usedCode.Headers.Location!.ToString());
+
+        html = await (await client.PostAsync("/Home/ConfirmLogin", Form(("id", "signin_2fa"), ("password", "pw2")))).Content.ReadAsStringAsync();
+        secret = Field(html, "secret");
+        code = mail.WaitForCode("signin_2fa@example.com", code);
         var otherSecret = await client.PostAsync("/Home/CompleteLogin", Form(("id", "signin_2fa"), ("secret", "x"), ("code", code)));
         Assert.Equal("/Home/Login", otherSecret.Headers.Location!.ToString());
+        html = await (await client.PostAsync("/Home/ConfirmLogin", Form(("id", "signin_2fa"), ("password", "pw2")))).Content.ReadAsStringAsync();
+        secret = Field(html, "secret");
+        code = mail.WaitForCode("signin_2fa@example.com", code);
 
         var done = await client.PostAsync("/Home/CompleteLogin", Form(("id", Field(html, "id")), ("secret", secret), ("code", code)));
         Assert.Equal("/App/Overview", done.Headers.Location!.ToString());

@@ -33,7 +33,12 @@ public class ApiController : Controller
         var buff = new byte[size];
         var offset = 0;
         while (offset < size)
-            offset += Request.Body.ReadAsync(buff, offset, size - offset).GetAwaiter().GetResult();
+        {
+            var read = Request.Body.ReadAsync(buff, offset, size - offset).GetAwaiter().GetResult();
+            if (read == 0)
+                return default!;
+            offset += read;
+        }
         return JsonSerializableObject.FromJsonString<T>(Encoding.UTF8.GetString(buff));
     }
 
@@ -63,6 +68,8 @@ public class ApiController : Controller
 
         // Check if accessible
         var usr = MasterDatabase.Instance.Users.Find(tkn.UserID);
+        if (usr == null)
+            return null;
         var grps = usr.GetGroups();
         if (!workspace.GetUsers().Contains(tkn.UserID) && !workspace.GetGroups().Any(g=>grps.Contains(g)))
             return null;
@@ -131,8 +138,8 @@ public class ApiController : Controller
         if (data == null)
             return StatusCode(400);  // Bad Request
 
-        // Find pending token
-        if (!_pendingTokens.TryGetValue(data.Nonce, out var pending))
+        // Find pending token; each nonce takes one code only
+        if (!_pendingTokens.TryRemove(data.Nonce, out var pending))
             return StatusCode(403);  // Forbidden
 
         // Test code
@@ -168,6 +175,8 @@ public class ApiController : Controller
         var res = new ApiWorkspaceList();
 
         var user = MasterDatabase.Instance.Users.Find(tkn.UserID);
+        if (user == null)
+            return StatusCode(403);
         var grps = user.GetGroups();
 
         foreach (var workspace in MasterDatabase.Instance.Workspaces.All())

@@ -103,6 +103,8 @@ public class HomeController : Controller
         var codedSecret = HttpContext.Session.GetString("loginsecret");
         var loginCode = HttpContext.Session.GetString("logincode");
         var loginID = HttpContext.Session.GetString("loginid");
+        // A code is good for one try
+        HttpContext.Session.Remove("logincode");
         if(string.IsNullOrEmpty(codedSecret) || string.IsNullOrEmpty(loginCode) || string.IsNullOrEmpty(loginID))
             return RedirectToAction("Login", "Home");
         //Check 2FA code
