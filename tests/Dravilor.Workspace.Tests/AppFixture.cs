@@ -1,4 +1,5 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
@@ -48,6 +49,10 @@ public sealed class AppFixture : WebApplicationFactory<Program>
         Assert.EndsWith("/App/Overview", response.Headers.Location!.ToString());
         return client;
     }
+
+    /// <summary>The antiforgery field of the forms on a page, for posting them.</summary>
+    public static async Task<(string, string)> FormToken(HttpClient client, string page) =>
+        ("__RequestVerificationToken", Regex.Match(await client.GetStringAsync(page), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
 
     /// <summary>A new user in the given groups (admin-free path: straight into the master database).</summary>
     public AppUser CreateUser(string id, string password, string groups = "users", string email = "")

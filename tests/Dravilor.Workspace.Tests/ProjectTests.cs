@@ -258,12 +258,14 @@ public class ProjectTests(AppFixture app)
         await Create(client, workspace, "dir", "sub");
         await Create(client, workspace, "exmip", "beat", "sub");
         var token = Token(await Open(client, workspace, "beat.exmip", "sub"));
+        var (field, value) = await AppFixture.FormToken(client, "/Workspace/Index/" + workspace.ID);
+        FormUrlEncodedContent Form() => new([KeyValuePair.Create(field, value)]);
         foreach (var url in new[] { Url("Delete", workspace, "beat.exmip", "sub"), Url("Rename", workspace, "beat.exmip", "sub") + "&newname=x", Url("Delete", workspace, "sub"), Url("Rename", workspace, "sub") + "&newname=x" })
-            Assert.Equal(HttpStatusCode.Conflict, (await client.GetAsync(url)).StatusCode);
+            Assert.Equal(HttpStatusCode.Conflict, (await client.PostAsync(url, Form())).StatusCode);
         Assert.True(File.Exists(workspace.GetFullPath("sub/beat.exmip")));
 
         Assert.Equal(HttpStatusCode.NoContent, (await Release(client, workspace, "beat.exmip", token, "sub")).StatusCode);
-        Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync(Url("Delete", workspace, "beat.exmip", "sub"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Redirect, (await client.PostAsync(Url("Delete", workspace, "beat.exmip", "sub"), Form())).StatusCode);
         Assert.False(File.Exists(workspace.GetFullPath("sub/beat.exmip")));
         Assert.False(Directory.Exists(workspace.GetFullPath("sub/beat.exmip.data")));
     }

@@ -120,13 +120,15 @@ public class SignInTests(AppFixture app)
         app.CreateUser("signin_account", "old");
         var client = await app.SignIn("signin_account", "old");
         Assert.Contains("value=\"signin_account Name\"", await client.GetStringAsync("/App/Account"));
+        var token = await AppFixture.FormToken(client, "/App/Account");
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/App/SaveAccount", Form(("name", "Ada Lovelace"), ("email", ""), ("password", "new"), ("password2", "new")))).StatusCode);
 
-        await client.PostAsync("/App/SaveAccount", Form(("name", "Ada Lovelace"), ("email", "ada@example.com"), ("password", "new1"), ("password2", "new2")));
+        await client.PostAsync("/App/SaveAccount", Form(token, ("name", "Ada Lovelace"), ("email", "ada@example.com"), ("password", "new1"), ("password2", "new2")));
         var user = MasterDatabase.Instance.Users.Find("signin_account")!;
         Assert.Equal(("Ada Lovelace", "ada@example.com", SessionManagement.ToSha512("old")), (user.Name, user.EMail, user.PwdHash));
         Assert.Contains(">AL</span>", await client.GetStringAsync("/App/Account"));
 
-        await client.PostAsync("/App/SaveAccount", Form(("name", "Ada Lovelace"), ("email", ""), ("password", "new"), ("password2", "new")));
+        await client.PostAsync("/App/SaveAccount", Form(token, ("name", "Ada Lovelace"), ("email", ""), ("password", "new"), ("password2", "new")));
         await app.SignIn("signin_account", "new");
     }
 

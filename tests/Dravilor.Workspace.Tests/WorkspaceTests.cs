@@ -66,8 +66,9 @@ public class WorkspaceTests(AppFixture app)
         foreach (var client in new[] { outsider, member })
         {
             var url = client == member ? "/" + byGroup.ID : "/" + own.ID;
-            foreach (var action in new[] { "Download", "Thumb", "Open", "MediaData", "Markdown", "Delete", "Share", "CreateSharing", "Log" })
+            foreach (var action in new[] { "Download", "Thumb", "Open", "MediaData", "Markdown", "Share", "CreateSharing", "Log" })
                 Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/Workspace/{action}{url}?name=secret.txt")).StatusCode);
+            Assert.Equal(HttpStatusCode.NotFound, (await client.PostAsync($"/Workspace/Delete{url}?name=secret.txt", Form(await AppFixture.FormToken(client, "/App/Account")))).StatusCode);
             Assert.Equal(HttpStatusCode.NotFound, (await Upload(client, url, "", "x.txt", [1])).StatusCode);
             Assert.Equal("/App/Workspaces", (await client.GetAsync("/Workspace/Index" + url)).Headers.Location!.ToString());
         }
@@ -170,15 +171,18 @@ public class WorkspaceTests(AppFixture app)
         System.IO.File.WriteAllText(workspace.GetFullPath("folder/note.md"), "x");
         await client.PostAsync("/Workspace/Create" + url, Form(("name", "memo"), ("type", "letter")));
 
-        await client.GetAsync($"/Workspace/Rename{url}?dir=folder&name=note.md&newname=renamed.md");
-        await client.GetAsync($"/Workspace/Rename{url}?name=folder&newname=moved");
-        await client.GetAsync($"/Workspace/Rename{url}?name=memo.letter&newname=offer");
+        var token = await AppFixture.FormToken(client, "/Workspace/Index" + url);
+        await client.PostAsync($"/Workspace/Rename{url}?dir=folder&name=note.md&newname=renamed.md", Form(token));
+        await client.PostAsync($"/Workspace/Rename{url}?name=folder&newname=moved", Form(token));
+        await client.PostAsync($"/Workspace/Rename{url}?name=memo.letter&newname=offer", Form(token));
         Assert.True(System.IO.File.Exists(workspace.GetFullPath("moved/renamed.md")));
         Assert.True(System.IO.File.Exists(workspace.GetFullPath("offer.letter")));
 
         await client.GetAsync($"/Workspace/Delete{url}?dir=moved&name=renamed.md");
+        Assert.True(System.IO.File.Exists(workspace.GetFullPath("moved/renamed.md")));
+        await client.PostAsync($"/Workspace/Delete{url}?dir=moved&name=renamed.md", Form(token));
         Assert.False(System.IO.File.Exists(workspace.GetFullPath("moved/renamed.md")));
-        var response = await client.GetAsync($"/Workspace/Delete{url}?name=moved");
+        var response = await client.PostAsync($"/Workspace/Delete{url}?name=moved", Form(token));
         Assert.Equal("/Workspace/Index" + url, response.Headers.Location!.ToString());
         Assert.False(Directory.Exists(workspace.GetFullPath("moved")));
 

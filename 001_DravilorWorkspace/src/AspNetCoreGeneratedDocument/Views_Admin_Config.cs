@@ -67,9 +67,9 @@ namespace AspNetCoreGeneratedDocument
         {
             WriteLiteral("\r\n<div class=\"row\">\r\n    <div class=\"col-lg-6 offset-lg-3\">\r\n\r\n        <h2><i class=\"bi bi-wrench\"></i> Configuration</h2>\r\n\r\n        ");
             await RenderFormAsync("7e5051b49e341a0eefad89a1029bc15a621e7c43ca9a00c6480812c5a1d499ff4870", RenderSettingsFormBodyAsync, null, Url.Action("SaveConfig", "Admin"), 292, 34);
-            WriteLiteral("\r\n\r\n        <div class=\"mb-3\">\r\n            <a");
-            WriteAttribute("href", Url.Action("RegenerateKeys", "Admin"), 4848, 4893);
-            WriteLiteral(" class=\"btn btn-warning w-100 d-block\">Regenerate Keys</a>\r\n        </div>\r\n\r\n        <h4>Service</h4>\r\n        <p>Restart the application to apply TURN configuration or DNS changes. Active connections will be disconnected.</p>\r\n        ");
+            WriteLiteral("\r\n\r\n        <div class=\"mb-3\">\r\n            ");
+            await RenderFormAsync("7e5051b49e341a0eefad89a1029bc15a621e7c43ca9a00c6480812c5a1d499ff4893", RenderRegenerateKeysFormBody, null, Url.Action("RegenerateKeys", "Admin"), 4848, 45);
+            WriteLiteral("\r\n        </div>\r\n\r\n        <h4>Service</h4>\r\n        <p>Restart the application to apply TURN configuration or DNS changes. Active connections will be disconnected.</p>\r\n        ");
             await RenderFormAsync("7e5051b49e341a0eefad89a1029bc15a621e7c43ca9a00c6480812c5a1d499ff28934", RenderRestartFormBody, RestartFormIdAttribute, Url.Action("Restart", "Admin"), 5176, 31);
             WriteLiteral("\r\n        <p id=\"restartStatus\" role=\"status\" class=\"mt-2\"></p>\r\n\r\n    </div>\r\n</div>\r\n");
             DefineSection("Scripts", () =>
@@ -101,6 +101,7 @@ namespace AspNetCoreGeneratedDocument
 
         private async Task RenderSettingsFormBodyAsync()
         {
+            Write(Html.AntiForgeryToken());
             WriteLiteral("\r\n\r\n            <h4>General Settings</h4>\r\n\r\n            <div class=\"mb-3\">\r\n                <label>App Title</label>\r\n                <input type=\"text\" name=\"appTitle\" class=\"form-control\" placeholder=\"Elratra Workspaces\"");
             WriteAttribute("value", Dravilor.Workspace.AppConfig.Instance.AppTitle, 551, 587);
             WriteLiteral(" />\r\n            </div>\r\n\r\n            <h4>Communication</h4>\r\n\r\n            <div class=\"mb-3\">\r\n                <label for=\"chatMessageLimit\">Messages retained per channel</label>\r\n                <input type=\"number\" id=\"chatMessageLimit\" name=\"chatMessageLimit\" class=\"form-control\" required min=\"1\"");
@@ -141,6 +142,14 @@ namespace AspNetCoreGeneratedDocument
             WriteLiteral("</textarea>\r\n            </div>\r\n\r\n            <div class=\"mb-3\">\r\n                <label>RSA Public Key</label>\r\n                <textarea name=\"publicKey\" class=\"form-control\" placeholder=\"RSA Public Key\" rows=\"3\">");
             Write(Dravilor.Workspace.AppConfig.Instance.RsaPublicKey);
             WriteLiteral("</textarea>\r\n            </div>\r\n\r\n            <div class=\"mb-3\">\r\n                <button type=\"submit\" class=\"btn btn-primary w-100 d-block\">Apply</button>\r\n            </div>\r\n        ");
+        }
+
+        private Task RenderRegenerateKeysFormBody()
+        {
+            WriteLiteral("\r\n                ");
+            Write(Html.AntiForgeryToken());
+            WriteLiteral("\r\n                <button type=\"submit\" class=\"btn btn-warning w-100 d-block\">Regenerate Keys</button>\r\n            ");
+            return Task.CompletedTask;
         }
 
         private Task RenderRestartFormBody()

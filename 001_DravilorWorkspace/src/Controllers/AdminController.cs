@@ -43,6 +43,7 @@ public class AdminController : Controller
         return StatusCode(StatusCodes.Status202Accepted);
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult SaveConfig(string appTitle, string smtpUser, string smtpPwd, string smtpHost, int smtpPort, bool smtpSsl, bool twoFactor, string privateKey, string publicKey, string? apiKey,
         int chatMessageLimit, string? turnHost)
     {
@@ -80,6 +81,7 @@ public class AdminController : Controller
         return RedirectToAction("Config", "Admin");
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult RegenerateKeys()
     {
         var keys = CryptHelper.GenerateKeyPair();
@@ -91,6 +93,7 @@ public class AdminController : Controller
 
     public IActionResult EditUser(string id) => View(MasterDatabase.Instance.Users.Find(id));
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult DeleteUser(string id)
     {
         if (SessionManagement.GetUserID(HttpContext) != id)
@@ -102,6 +105,7 @@ public class AdminController : Controller
 
     public IActionResult EditWorkspace(string id) => View(MasterDatabase.Instance.Workspaces.Find(id));
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult DeleteWorkspace(string id)
     {
         var workspace = MasterDatabase.Instance.Workspaces.Find(id);
@@ -111,6 +115,7 @@ public class AdminController : Controller
         return RedirectToAction("Workspaces", "Admin");
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult CreateWorkspace(string id, string[] groups)
     {
         var workspace = new AppWorkspace();
@@ -122,6 +127,7 @@ public class AdminController : Controller
         return RedirectToAction("Workspaces", "Admin");
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult SaveWorkspace(string id, string name, string[] groups)
     {
         var workspace = MasterDatabase.Instance.Workspaces.Find(id);
@@ -133,6 +139,7 @@ public class AdminController : Controller
         return RedirectToAction("Workspaces", "Admin");
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult CreateUser(string id, string name, string email, string password, string[] groups)
     {
         var user = new AppUser();
@@ -145,6 +152,7 @@ public class AdminController : Controller
         return RedirectToAction("Users", "Admin");
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult SaveUser(string id, string name, string email, string password, string[] groups)
     {
         var user = MasterDatabase.Instance.Users.Find(id);
@@ -160,6 +168,7 @@ public class AdminController : Controller
         return RedirectToAction("Users", "Admin");
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult CreateGroup(string id, string name)
     {
         var group = new AppGroup();

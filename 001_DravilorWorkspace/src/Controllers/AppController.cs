@@ -78,6 +78,7 @@ public class AppController : Controller
         return RedirectToAction("Account");
     }
 
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult SaveAccount(string name, string email, string password, string password2)
     {
         var usr = MasterDatabase.Instance.Users.Find(SessionManagement.GetUserID(HttpContext));

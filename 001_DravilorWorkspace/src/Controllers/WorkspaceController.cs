@@ -238,6 +238,7 @@ public class WorkspaceController : Controller
             return RedirectToAction(nameof(Exmip), new { id, dir, name });
         return RedirectToAction(nameof(Download), new { id, dir, name });
     }
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult Delete(string id, string dir, string name)
     {
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
@@ -268,6 +269,7 @@ public class WorkspaceController : Controller
         }
         return RedirectToAction(nameof(Index), new { id, dir });
     }
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult Rename(string id, string dir, string name, string newname)
     {
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
