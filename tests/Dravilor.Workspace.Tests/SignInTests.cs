@@ -170,9 +170,12 @@ public class SignInTests(AppFixture app)
         Assert.Contains("/App/DeleteSharing/" + own.ID, html);
         Assert.DoesNotContain(other.ID, html);
 
-        await client.GetAsync("/App/DeleteSharing/" + other.ID);
+        var token = await AppFixture.FormToken(client, "/App/Sharings");
+        await client.PostAsync("/App/DeleteSharing/" + other.ID, Form(token));
         Assert.NotNull(MasterDatabase.Instance.SharedFiles.Find(other.ID));
         await client.GetAsync("/App/DeleteSharing/" + own.ID);
+        Assert.NotNull(MasterDatabase.Instance.SharedFiles.Find(own.ID));
+        await client.PostAsync("/App/DeleteSharing/" + own.ID, Form(token));
         Assert.Null(MasterDatabase.Instance.SharedFiles.Find(own.ID));
     }
 }

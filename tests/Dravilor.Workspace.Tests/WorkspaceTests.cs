@@ -224,7 +224,7 @@ public class WorkspaceTests(AppFixture app)
         await client.PostAsync("/Workspace/TableAddColumn" + table, Form(("column", "Due"), ("dataType", "Date")));
         await client.PostAsync("/Workspace/TableInsert" + table, Form(("col-item", "Power, gas"), ("col-amount", "80.5"), ("col-due", "2026-12-15")));
         await client.PostAsync("/Workspace/TableUpdate" + table, Form(("sys_row_index", "0"), ("col-item", "Rent"), ("col-amount", "1200"), ("col-due", "2026-12-01")));
-        var page = await (await client.GetAsync($"/Workspace/TableDelete{table}&index=1")).Content.ReadAsStringAsync();
+        var page = await (await client.PostAsync($"/Workspace/TableDelete{table}&index=1", Form(await AppFixture.FormToken(client, "/Workspace/Table" + table)))).Content.ReadAsStringAsync();
 
         Assert.Contains("Amount <small class=\"text-body-secondary\">(Number)</small>", page);
         Assert.Contains("name=\"col-due\" type=\"date\" step=\"any\" value=\"2026-12-15\"", page);

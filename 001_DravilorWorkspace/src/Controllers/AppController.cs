@@ -95,6 +95,7 @@ public class AppController : Controller
         var sharings = MasterDatabase.Instance.SharedFiles.Where("[UserID]='"+(SessionManagement.GetUserID(HttpContext) ?? "").Replace("'", "''")+"'");
         return View(sharings);
     }
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult DeleteSharing(string id)
     {
         var file = MasterDatabase.Instance.SharedFiles.Find(id);

@@ -878,6 +878,7 @@ public class WorkspaceController : Controller
         table.Save(path);
         return View("Table", table);
     }
+    [HttpPost, ValidateAntiForgeryToken]
     public IActionResult TableDelete(string id, string dir, string name, int index)
     {
         AppWorkspace? workspace = MasterDatabase.Instance.Workspaces.Find(id);
