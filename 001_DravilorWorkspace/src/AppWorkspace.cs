@@ -35,7 +35,7 @@ public class AppWorkspace : EntityBase
     public string GetFullPath(string relPath, string name)
     {
         var root = Path.GetFullPath(GetFullPath(string.Empty));
-        var path = Path.GetFullPath(Path.Combine(GetFullPath(relPath), name));
+        var path = Path.GetFullPath(Path.Combine(root, relPath ?? string.Empty, name));
         if (path != root && !path.StartsWith(Path.TrimEndingDirectorySeparator(root) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
         {
             throw new UnauthorizedAccessException("The path leads out of the workspace.");

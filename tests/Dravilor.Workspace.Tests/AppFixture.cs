@@ -50,9 +50,12 @@ public sealed class AppFixture : WebApplicationFactory<Program>
         return client;
     }
 
+    /// <summary>The antiforgery token that a page's forms carry.</summary>
+    public static string AntiforgeryToken(string html) => Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+
     /// <summary>The antiforgery field of the forms on a page, for posting them.</summary>
     public static async Task<(string, string)> FormToken(HttpClient client, string page) =>
-        ("__RequestVerificationToken", Regex.Match(await client.GetStringAsync(page), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value);
+        ("__RequestVerificationToken", AntiforgeryToken(await client.GetStringAsync(page)));
 
     /// <summary>A new user in the given groups (admin-free path: straight into the master database).</summary>
     public AppUser CreateUser(string id, string password, string groups = "users", string email = "")

@@ -3,7 +3,6 @@ using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -144,7 +143,7 @@ public class CommunicationTests(AppFixture app)
         var page = await sender.Http.GetStringAsync("/Communication/Index/" + channel);
         Assert.Contains("data-channel=\"" + channel + "\"", page);
         Assert.Contains("/js/communication.js", page);
-        var token = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var token = AppFixture.AntiforgeryToken(page);
 
         Task<HttpResponseMessage> Post(byte[] image, string? withToken)
         {

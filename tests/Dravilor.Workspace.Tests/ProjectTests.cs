@@ -126,7 +126,7 @@ public class ProjectTests(AppFixture app)
         Assert.DoesNotContain("data-token", locked);
         var form = new Dictionary<string, string> { ["id"] = workspace.ID, ["dir"] = "", ["name"] = "song.exap" };
         form["expectedToken"] = Regex.Match(locked, "name=\"expectedToken\" value=\"([0-9a-f]+)\"").Groups[1].Value;
-        form["__RequestVerificationToken"] = Regex.Match(locked, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        form["__RequestVerificationToken"] = AppFixture.AntiforgeryToken(locked);
         Assert.Equal(firstToken, form["expectedToken"]);
         var takeOver = await second.PostAsync("/Workspace/TakeOverProject", new FormUrlEncodedContent(form));
         Assert.Equal(HttpStatusCode.OK, takeOver.StatusCode);

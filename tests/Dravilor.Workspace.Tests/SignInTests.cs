@@ -41,12 +41,15 @@ public class SignInTests(AppFixture app)
         await app.SignIn("signin_nomail", "pw3");
 
         var client = app.NewClient();
-        var page = await client.PostAsync("/Home/ConfirmLogin", Form(("id", "signin_2fa"), ("password", "pw2")));
-        Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-        var html = await page.Content.ReadAsStringAsync();
+        async Task<(string Html, string Secret, string Code)> ConfirmLogin(string? previousCode = null)
+        {
+            var page = await client.PostAsync("/Home/ConfirmLogin", Form(("id", "signin_2fa"), ("password", "pw2")));
+            Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+            var html = await page.Content.ReadAsStringAsync();
+            return (html, Field(html, "secret"), mail.WaitForCode("signin_2fa@example.com", previousCode));
+        }
+        var (html, secret, code) = await ConfirmLogin();
         Assert.Contains("action=\"/Home/CompleteLogin\"", html);
-        var secret = Field(html, "secret");
-        var code = mail.WaitForCode("signin_2fa@example.com");
 
         var wrongCode = code == "111111" ? "222222" : "111111";
         var wrong = await client.PostAsync("/Home/CompleteLogin", Form(("id", "signin_2fa"), ("secret", secret), ("code", wrongCode)));
@@ -54,14 +57,10 @@ public class SignInTests(AppFixture app)
         var usedCode = await client.PostAsync("/Home/CompleteLogin", Form(("id", "signin_2fa"), ("secret", secret), ("code", code)));
         Assert.Equal("/Home/Login", usedCode.Headers.Location!.ToString());
 
-        html = await (await client.PostAsync("/Home/ConfirmLogin", Form(("id", "signin_2fa"), ("password", "pw2")))).Content.ReadAsStringAsync();
-        secret = Field(html, "secret");
-        code = mail.WaitForCode("signin_2fa@example.com", code);
+        (_, secret, code) = await ConfirmLogin(code);
         var otherSecret = await client.PostAsync("/Home/CompleteLogin", Form(("id", "signin_2fa"), ("secret", "x"), ("code", code)));
         Assert.Equal("/Home/Login", otherSecret.Headers.Location!.ToString());
-        html = await (await client.PostAsync("/Home/ConfirmLogin", Form(("id", "signin_2fa"), ("password", "pw2")))).Content.ReadAsStringAsync();
-        secret = Field(html, "secret");
-        code = mail.WaitForCode("signin_2fa@example.com", code);
+        (html, secret, code) = await ConfirmLogin(code);
 
         var done = await client.PostAsync("/Home/CompleteLogin", Form(("id", Field(html, "id")), ("secret", secret), ("code", code)));
         Assert.Equal("/App/Overview", done.Headers.Location!.ToString());

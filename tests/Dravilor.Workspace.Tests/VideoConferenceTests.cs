@@ -21,7 +21,7 @@ public class VideoConferenceTests(AppFixture app)
         var client = new HttpClient(new SocketsHttpHandler { AllowAutoRedirect = false, CookieContainer = cookies }) { BaseAddress = app.BaseAddress };
         await client.PostAsync("/Home/ConfirmLogin", new FormUrlEncodedContent(new Dictionary<string, string> { ["id"] = user.ID, ["password"] = "pwd-vc" }));
         var html = await client.GetStringAsync("/App/Overview");
-        var token = Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var token = AppFixture.AntiforgeryToken(html);
         return (client, cookies, token, user);
     }
 
