@@ -105,7 +105,7 @@ namespace AspNetCoreGeneratedDocument
             WriteLiteral("\r\n\r\n            <h4>General Settings</h4>\r\n\r\n            <div class=\"mb-3\">\r\n                <label>App Title</label>\r\n                <input type=\"text\" name=\"appTitle\" class=\"form-control\" placeholder=\"Elratra Workspaces\"");
             WriteAttribute("value", Dravilor.Workspace.AppConfig.Instance.AppTitle, 551, 587);
             WriteLiteral(" />\r\n            </div>\r\n\r\n            <h4>Communication</h4>\r\n\r\n            <div class=\"mb-3\">\r\n                <label for=\"chatMessageLimit\">Messages retained per channel</label>\r\n                <input type=\"number\" id=\"chatMessageLimit\" name=\"chatMessageLimit\" class=\"form-control\" required min=\"1\"");
-            WriteAttribute("max", 1000, 890, 926);
+            WriteAttribute("max", Dravilor.Workspace.AppConfig.MaxChatMessageLimit, 890, 926);
             WriteAttribute("value", Dravilor.Workspace.AppConfig.Instance.ChatMessageLimit, 927, 971);
             WriteLiteral(" />\r\n            </div>\r\n\r\n            <div class=\"mb-3\">\r\n                <label for=\"turnHost\">TURN hostname or IPv4 address</label>\r\n                <input type=\"text\" id=\"turnHost\" name=\"turnHost\" class=\"form-control\"");
             WriteAttribute("value", string.IsNullOrWhiteSpace(Dravilor.Workspace.AppConfig.Instance.TurnHost) ? Dravilor.Workspace.AppConfig.Instance.TurnPublicIp : Dravilor.Workspace.AppConfig.Instance.TurnHost, 1193, 1322);

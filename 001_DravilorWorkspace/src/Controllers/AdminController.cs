@@ -47,7 +47,7 @@ public class AdminController : Controller
     public IActionResult SaveConfig(string appTitle, string smtpUser, string smtpPwd, string smtpHost, int smtpPort, bool smtpSsl, bool twoFactor, string privateKey, string publicKey, string? apiKey,
         int chatMessageLimit, string? turnHost)
     {
-        if (chatMessageLimit < 1 || chatMessageLimit > 1000)
+        if (chatMessageLimit < 1 || chatMessageLimit > AppConfig.MaxChatMessageLimit)
         {
             return BadRequest("Chat message limit must be between 1 and 1000.");
         }

@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.AspNetCore.Mvc;
-using SpawnDev.RTC.Server;
 using Dravilor.Workspace.Api;
 using Dravilor.Workspace.DBCore;
 using Dravilor.Workspace.Models;
@@ -48,7 +47,7 @@ public class ApiController : Controller
 
     private LoginTokenContent? getAuthorizedUser()
     {
-        string tknString = (string)HttpContext.Request.Headers["X-Token"];
+        string tknString = HttpContext.Request.Headers["X-Token"];
         if (tknString == null) return null;
 
         var tkn = LoginToken.FromTokenString(tknString);

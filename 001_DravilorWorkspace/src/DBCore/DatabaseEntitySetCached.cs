@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Text;
 using Microsoft.Data.Sqlite;
 
 namespace Dravilor.Workspace.DBCore
@@ -89,10 +88,7 @@ namespace Dravilor.Workspace.DBCore
                 {
                     _cache.Remove(id);
                 }
-                var type = typeof(T);
-                StringBuilder qscript = new StringBuilder();
-                qscript.Append($"DELETE FROM [{type.Name}] WHERE [ID]=@id");
-                return _database.ExecuteSQL(qscript.ToString(), new SqliteParameter("@id", id)) > 0;
+                return _database.ExecuteSQL($"DELETE FROM [{typeof(T).Name}] WHERE [ID]=@id", new SqliteParameter("@id", id)) > 0;
             }
         }
     }
