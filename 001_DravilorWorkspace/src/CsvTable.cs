@@ -33,12 +33,12 @@ namespace Dravilor.Workspace
                     i = 0;
                     while (!fsReader.EndOfStream)
                     {
-                        var line2 = fsReader.ReadLine();
-                        if (!string.IsNullOrEmpty(line2))
+                        var rowLine = fsReader.ReadLine();
+                        if (!string.IsNullOrEmpty(rowLine))
                         {
                             var row = new CsvRow();
                             row.Index = i;
-                            foreach (var column in line2.Split(","))
+                            foreach (var column in rowLine.Split(","))
                             {
                                 row.Values.Add(Uri.UnescapeDataString(column));
                             }

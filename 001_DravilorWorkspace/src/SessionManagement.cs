@@ -185,10 +185,10 @@ namespace Dravilor.Workspace
 		{
 			// Gives an empty string when no allowed character is present.
 			var result = "";
-			var value2 = value.ToLower();
-			for (var i = 0; i < value2.Length; i++)
+			var lowerValue = value.ToLower();
+			for (var i = 0; i < lowerValue.Length; i++)
 			{
-				var c = value2[i];
+				var c = lowerValue[i];
 				if (VALID_ID_CHARS.Contains(c))
 				{
 					result += c;
